@@ -21,6 +21,48 @@ public partial class MainWindow : Window
     private const string DiscordSiteUrl = "https://launcher-site.example/";
     private const string DiscordInviteUrl = "https://discord.gg/exampleinvite";
 
+    private void SetDiscordActivity(string details, string state)
+    {
+        string signature = details + "\n" + state;
+        if (signature == _lastActivitySignature) return;
+        _lastActivitySignature = signature;
+
+        TimeSpan sinceLastSend = DateTime.UtcNow - _lastDiscordActivitySentAt;
+        if (sinceLastSend >= DiscordProgressRpcInterval)
+        {
+            StopPendingDiscordProgressActivity();
+            SendDiscordActivity(details, state);
+            return;
+        }
+
+        _pendingDiscordActivity = (details, state);
+        if (!_discordActivityTimer.IsEnabled)
+        {
+            _discordActivityTimer.Interval = DiscordProgressRpcInterval - sinceLastSend;
+            _discordActivityTimer.Start();
+        }
+    }
+
+    private void DiscordActivityTimer_Tick(object? sender, EventArgs e)
+    {
+        _discordActivityTimer.Stop();
+        if (_pendingDiscordActivity is not { } pending) return;
+        _pendingDiscordActivity = null;
+        SendDiscordActivity(pending.Details, pending.State);
+    }
+
+    private void StopPendingDiscordProgressActivity()
+    {
+        _discordActivityTimer.Stop();
+        _pendingDiscordActivity = null;
+    }
+
+    private void SendDiscordActivity(string details, string state)
+    {
+        _lastDiscordActivitySentAt = DateTime.UtcNow;
+        _ = _discord.SetActivityAsync(details, state);
+    }
+
     private sealed partial class DiscordIpcClient
     {
         public async Task SetActivityAsync(string details, string state)

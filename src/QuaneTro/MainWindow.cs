@@ -13,6 +13,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -502,6 +503,191 @@ public partial class MainWindow : Window
         catch
         {
             return LoginResult.Fail("Не удалось подключиться к сайту MelmeNia.");
+        }
+    }
+
+    private async Task<bool> CheckTokenAsync()
+    {
+        CheckTokenResponse data;
+
+        try
+        {
+            var json = JsonSerializer.Serialize(new CheckTokenRequest { Token = _token ?? "", Username = _gameUsername ?? "" }, JsonOptions);
+
+            using var response = await SendWithResilienceAsync(
+                ApiHttp,
+                ApiHttpIpv4,
+                HttpMethod.Post,
+                CheckTokenUrl,
+                () => new StringContent(json, Encoding.UTF8, "application/json"));
+
+            var raw = await response.Content.ReadAsStringAsync();
+
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new HttpRequestException("HTTP " + (int)response.StatusCode);
+            }
+
+            data = JsonSerializer.Deserialize<CheckTokenResponse>(raw, JsonOptions)
+                ?? throw new InvalidDataException("Пустой ответ от сайта.");
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Нет связи с сайтом.";
+
+            ProgressText.Text =
+                "• Не удалось проверить сессию\n" +
+                "• Причина: " + ex.Message + "\n" +
+                "• Повторите запуск позже";
+
+            AppendLocalLog("CHECK TOKEN ERROR: " + ex.Message);
+            return false;
+        }
+
+        if (!data.Ok)
+        {
+            var oldUser = _gameUsername ?? "-";
+
+            _token = null;
+            _gameUsername = null;
+            _expiresAt = 0;
+            _isOperator = false;
+            TryDeleteFile(_accountFile);
+
+            UpdateAuthView();
+            UpdateButtons();
+
+            StatusText.Text = "Сессия завершена.";
+
+            ProgressText.Text =
+                "• " + (string.IsNullOrWhiteSpace(data.Message) ? "Сессия истекла. Войдите снова." : data.Message) + "\n" +
+                "• Выполните вход заново";
+
+            LogLauncherEvent(
+                "token_rejected",
+                "🚫 Сессия лаунчера отклонена",
+                0xE74C3C,
+                new Dictionary<string, string?>
+                {
+                    ["Аккаунт"] = oldUser,
+                    ["Причина"] = data.Message
+                });
+
+            return false;
+        }
+
+        _isOperator = data.IsOperator;
+
+        if (!string.IsNullOrWhiteSpace(data.GameUsername))
+        {
+            _gameUsername = data.GameUsername;
+        }
+
+        if (data.ExpiresAt > 0)
+        {
+            _expiresAt = data.ExpiresAt;
+        }
+
+        return true;
+    }
+
+    private void SaveAccount(string password)
+    {
+        try
+        {
+            var account = new SavedAccount
+            {
+                GameUsername = _gameUsername ?? "",
+                Token = _token ?? "",
+                ProtectedPassword = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)),
+                ExpiresAt = _expiresAt,
+                SavedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+            };
+
+            File.WriteAllText(_accountFile, JsonSerializer.Serialize(account, JsonOptions), new UTF8Encoding(false));
+
+            var accounts = ReadSavedAccounts();
+            accounts.RemoveAll(x => string.Equals(x.GameUsername, account.GameUsername, StringComparison.OrdinalIgnoreCase));
+            accounts.Add(account);
+            File.WriteAllText(_savedAccountsFile, JsonSerializer.Serialize(accounts, JsonOptions), new UTF8Encoding(false));
+        }
+        catch (Exception ex)
+        {
+            AppendLocalLog("ACCOUNT SAVE ERROR: " + ex.Message);
+        }
+    }
+
+    private List<SavedAccount> ReadSavedAccounts()
+    {
+        try
+        {
+            if (File.Exists(_savedAccountsFile))
+            {
+                return JsonSerializer.Deserialize<List<SavedAccount>>(File.ReadAllText(_savedAccountsFile, Encoding.UTF8), JsonOptions)
+                    ?? new List<SavedAccount>();
+            }
+        }
+        catch (Exception ex)
+        {
+            AppendLocalLog("SAVED ACCOUNTS LOAD ERROR: " + ex.Message);
+        }
+
+        return new List<SavedAccount>();
+    }
+
+    private void LoadSavedAccount()
+    {
+        try
+        {
+            if (!File.Exists(_accountFile))
+            {
+                return;
+            }
+
+            var account = JsonSerializer.Deserialize<SavedAccount>(File.ReadAllText(_accountFile, Encoding.UTF8), JsonOptions);
+
+            if (account == null || string.IsNullOrWhiteSpace(account.GameUsername))
+            {
+                return;
+            }
+
+            UsernameBox.Text = account.GameUsername;
+
+            if (string.IsNullOrWhiteSpace(account.Token) || account.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+            {
+                AppendLocalLog("SAVED ACCOUNT EXPIRED: " + account.GameUsername);
+                return;
+            }
+
+            _gameUsername = account.GameUsername;
+            _token = account.Token;
+            _expiresAt = account.ExpiresAt;
+        }
+        catch (Exception ex)
+        {
+            AppendLocalLog("SAVED ACCOUNT LOAD ERROR: " + ex.Message);
+        }
+    }
+
+    private string? TryGetSavedPassword(string username)
+    {
+        try
+        {
+            var account = ReadSavedAccounts()
+                .FirstOrDefault(x => string.Equals(x.GameUsername, username, StringComparison.OrdinalIgnoreCase));
+
+            if (account == null || string.IsNullOrWhiteSpace(account.ProtectedPassword))
+            {
+                return null;
+            }
+
+            var password = ProtectedData.Unprotect(Convert.FromBase64String(account.ProtectedPassword), null, DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(password);
+        }
+        catch (Exception ex)
+        {
+            AppendLocalLog("SAVED PASSWORD READ ERROR: " + ex.Message);
+            return null;
         }
     }
 

@@ -23,6 +23,22 @@ namespace QuaneTro;
 
 public partial class MainWindow : Window
 {
+    private const string LauncherVersion = "1.0.0";
+    private const string MinecraftVersion = "1.21.5";
+    private const string ServerIp = "play.ember-realm.example";
+    private const string LoginUrl = "https://ember-realm.example/forum/game-auth/login.php";
+    private const string RegisterUrl = "https://ember-realm.example/forum/game-auth/register.php";
+    private const string CheckTokenUrl = "https://ember-realm.example/forum/game-auth/check-token.php";
+    private const string LauncherLogUrl = "https://ember-realm.example/forum/game-auth/launcher-log.php";
+    private const string FabricProfileUrl = "https://meta.fabricmc.net/v2/versions/loader/1.21.5/0.18.5/profile/json";
+    private const string AnticheatWebhookUrl = "https://discord.com/api/webhooks/DISCORD_WEBHOOK_ID/DISCORD_WEBHOOK_TOKEN";
+
+    private const string CefMirror = "https://ember-realm.example/launcher/mcef-windows_amd64.zip";
+    private const string CefMirrorSha = "276b53c52491ef2795a275b46f070e8e27f253bc23a4a4a0be37935c626e4933";
+    private const string CefRelativeFolder = "mcef-libraries/8f1fdc2352f949aafdb2295e26f0b47709d4cd72/windows_amd64";
+    private const long CefDownloadLimit = 512L * 1024 * 1024;
+    private const long CefExtractLimit = 1024L * 1024 * 1024;
+
     private static readonly string[] CefRequired =
     {
         "d3dcompiler_47.dll", "libcef.dll", "jcef.dll", "jcef_helper.exe",
@@ -88,6 +104,35 @@ public partial class MainWindow : Window
                     .Replace("  ", " ");
             }
         }
+    }
+
+    private static WindowsDetails ReadWindowsDetails()
+    {
+        var version = Environment.OSVersion.Version;
+        string name = "Windows", edition = "", release = "";
+        int major = version.Major, minor = version.Minor, build = version.Build, revision = Math.Max(0, version.Revision);
+        bool server = false;
+        try
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            if (key != null)
+            {
+                name = key.GetValue("ProductName") as string ?? name;
+                edition = key.GetValue("EditionID") as string ?? "";
+                release = key.GetValue("DisplayVersion") as string ?? key.GetValue("ReleaseId") as string ?? "";
+                if (key.GetValue("CurrentMajorVersionNumber") is int keyMajor) major = keyMajor;
+                if (key.GetValue("CurrentMinorVersionNumber") is int keyMinor) minor = keyMinor;
+                if (int.TryParse(key.GetValue("CurrentBuildNumber") as string, out int keyBuild)) build = keyBuild;
+                if (key.GetValue("UBR") is int ubr) revision = ubr;
+                server = string.Equals(key.GetValue("InstallationType") as string, "Server", StringComparison.OrdinalIgnoreCase);
+            }
+        }
+        catch
+        {
+        }
+        if (major == 10 && build >= 22000) name = name.Replace("Windows 10", "Windows 11");
+        return new WindowsDetails(name, major, minor, build, revision, edition, release, server,
+            System.Runtime.InteropServices.RuntimeInformation.OSArchitecture);
     }
 
     private sealed class CefLocalState
