@@ -137,7 +137,7 @@ public partial class MainWindow : Window
 
     private sealed class CefLocalState
     {
-        public string Package { get; set; } = "276b53c52491ef2795a275b46f070e8e27f253bc23a4a4a0be37935c626e4933";
+        public string Package { get; set; } = CefMirrorSha;
         public Dictionary<string, CefFileStamp> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
         [JsonIgnore] public bool Dirty { get; set; }
         public bool SystemD3d { get; set; }

@@ -242,7 +242,7 @@ public partial class MainWindow : Window
             using var cts = new CancellationTokenSource(timeoutMs);
             var header = new byte[8];
             var read = await _stream.ReadAsync(header, 0, header.Length, cts.Token);
-            if (read < 8) return;
+            if (read < header.Length) return;
 
             var length = BitConverter.ToInt32(header, 4);
             if (length <= 0 || length > 1024 * 1024) return;
