@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };
 
-    private static readonly Random CursorRandom = new();
+    private static readonly Random PickaxeSoundRandom = new();
     private static readonly TimeSpan LauncherCheckReuseWindow = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan DiscordProgressRpcInterval = TimeSpan.FromMilliseconds(500);
 
