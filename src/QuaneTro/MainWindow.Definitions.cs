@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Проверяет, есть ли хотя бы один файл, принадлежащий группе
-    /// опциональных возможностей группе.
+    /// опциональных возможностей <paramref name="group"/>.
     /// </summary>
     private static bool ManifestHasOptionalFeature(IEnumerable<ClientFileInfo> manifest, string group, Func<string, bool>? predicate = null)
     {
